@@ -1,0 +1,209 @@
+using System;
+using System.Data;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Threading;
+using System.Windows;
+using Updater.Utils;
+
+namespace Updater
+{
+    /// <summary> 
+    /// Interaction logic for MainWindow.xaml
+    /// </summary>
+    public partial class MainWindow : Window
+    {
+        public static readonly DependencyProperty UpdateMessageProperty =
+            DependencyProperty.Register("UpdateMessage", typeof(string), typeof(MainWindow),
+                new PropertyMetadata(""));
+
+        public static readonly DependencyProperty UpdaterCheckResultProperty =
+            DependencyProperty.Register("UpdaterCheckResult", typeof(string), typeof(MainWindow),
+                new PropertyMetadata(""));
+
+        public static readonly DependencyProperty TitleProperty =
+            DependencyProperty.Register("Title", typeof(string), typeof(MainWindow),
+                new PropertyMetadata(Utils.Language.TryGet("Lang.UpdaterApp")));
+
+        public static readonly DependencyProperty DataProperty =
+            DependencyProperty.Register("Data", typeof(DataTable),
+                typeof(MainWindow),
+                new PropertyMetadata(null));
+
+        public static readonly DependencyProperty IsFreeProperty =
+            DependencyProperty.Register("IsFree", typeof(bool), typeof(MainWindow),
+                new PropertyMetadata(true));
+
+        public static readonly DependencyProperty HintMessage =
+            DependencyProperty.Register("Hint", typeof(string),
+                typeof(MainWindow),
+                new PropertyMetadata(Utils.Language.TryGet("Lang.DownloadMessage")));
+
+        public static readonly DependencyProperty ProgressProperty =
+            DependencyProperty.Register("Progress", typeof(int), typeof(MainWindow),
+                new PropertyMetadata(0));
+
+        public string SourceFiles { get; set; } = App.LocalDir + "TemporaryFiles\\";
+
+        public MainWindow()
+        {
+            InitializeComponent();
+            this.DataContext = this;
+        }
+
+        public string UpdateMessage
+        {
+            get => (string)GetValue(UpdateMessageProperty);
+            set => SetValue(UpdateMessageProperty, value);
+        }
+
+        public string UpdaterCheckResult
+        {
+            get => (string)GetValue(UpdaterCheckResultProperty);
+            set => SetValue(UpdaterCheckResultProperty, value);
+        }
+
+        public new string Title
+        {
+            get => (string)GetValue(TitleProperty);
+            set => SetValue(TitleProperty, value);
+        }
+
+        public DataTable Data
+        {
+            get => (DataTable)GetValue(DataProperty);
+            set => SetValue(DataProperty, value);
+        }
+
+        public DataTable DataUpdate { get; set; }
+
+        public bool IsFree
+        {
+            get => (bool)GetValue(IsFreeProperty);
+            set => SetValue(IsFreeProperty, value);
+        }
+        public int Progress
+        {
+            get => (int)GetValue(ProgressProperty);
+            set => SetValue(ProgressProperty, value);
+        }
+
+        private void Window_Loaded(object sender, RoutedEventArgs e)
+        {
+            Title = App.UpdaterTitle;
+            UpdaterCheckResult = Utils.Language.Get("Lang.UpdaterCheckResult", Data.Rows.Count.ToString() ?? "");
+            DataUpdate = Data;
+        }
+
+        private async void StartUpdate(object sender, RoutedEventArgs e)
+        {
+            IsFree = false;
+            foreach (DataRow row in Data.Rows)
+            {
+                string path = row["path"] as string;
+                FileInfo file = new FileInfo(App.LocalDir + path);
+                if (!file.Directory.Exists)
+                {
+                    file.Directory.Create();
+                }
+                for (int i = 0; i < 2; i++)
+                {
+                    WebClient wc = new WebClient();
+                    try
+                    {
+                        wc.DownloadProgressChanged += (sd, ev) =>
+                        {
+                            row["progress"] = ev.ProgressPercentage;
+                            Progress = ev.ProgressPercentage;
+                        };
+                        string realPath = App.LocalDir + "TemporaryFiles\\" + path.Replace('/', '\\');
+                        Directory.CreateDirectory(Path.GetDirectoryName(realPath));
+                        await wc.DownloadFileTaskAsync(new Uri(App.ServerURL + path.Replace('\\', '/')), realPath);
+                        break;
+                    }
+                    catch (Exception ex)
+                    {
+                        try
+                        {
+                            string processName = path.Replace('/', '\\');
+                            int temp = processName.LastIndexOf("\\");
+                            if (temp != -1)
+                            {
+                                processName = processName.Substring(temp + 1);
+                            }
+                            if (processName.ToLower().EndsWith(".exe"))
+                            {
+                                processName = processName.Substring(0, processName.Length - 4);
+                                foreach (Process process in Process.GetProcesses())
+                                {
+                                    if (process.ProcessName.Equals(processName))
+                                    {
+                                        process.Kill();
+                                        Thread.Sleep(500);
+                                    }
+                                }
+                            }
+                        }
+                        catch (Exception)
+                        {
+                            // ignored
+                        }
+
+                        if (i > 0)
+                        {
+                            System.Windows.MessageBox.Show(ex.Message);
+                        }
+                    }
+                }
+
+            }
+
+            IsFree = true;
+            try
+            {
+                DirectoryCopy(SourceFiles, App.LocalDir);
+                DirectoryInfo theFolder = new DirectoryInfo(App.LocalDir + @"TemporaryFiles");
+                theFolder.Delete(true);
+                Process.Start(App.StartupFile);
+                this.Close();
+            }
+            catch (Exception ex)
+            {
+                System.Windows.MessageBox.Show(ex.Message);
+            }
+        }
+
+        private void Cancel(object sender, RoutedEventArgs e)
+        {
+            Close();
+        }
+
+        private void DirectoryCopy(string sourceDirectory, string targetDirectory)
+        {
+            string file = "";
+            try
+            {
+                for (int i = 0; i < DataUpdate.Rows.Count; i++)
+                {
+                    file = DataUpdate.Rows[i]["path"].ToString();
+                    var source = sourceDirectory + DataUpdate.Rows[i]["path"].ToString();
+                    var target = targetDirectory + DataUpdate.Rows[i]["path"].ToString();
+                    if (DataUpdate.Rows[i]["mode"].Equals("-") && File.Exists(target))
+                    {
+                        File.Delete(target);
+                    }
+                    else
+                    {
+                        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(target));
+                        File.Copy(source, target, true);
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                System.Windows.MessageBox.Show(file + "复制文件出现异常" + e.Message);
+            }
+        }
+    }
+}
