@@ -101,6 +101,10 @@ namespace Updater
             IsFree = false;
             foreach (DataRow row in Data.Rows)
             {
+                if (row["mode"].Equals("-"))
+                {
+                    continue;
+                }
                 string path = row["path"] as string;
                 FileInfo file = new FileInfo(App.LocalDir + path);
                 if (!file.Directory.Exists)
@@ -153,7 +157,13 @@ namespace Updater
                         if (i > 0)
                         {
                             System.Windows.MessageBox.Show(ex.Message);
+                            IsFree = true;
+                            return;
                         }
+                    }
+                    finally
+                    {
+                        wc.Dispose();
                     }
                 }
 
@@ -164,7 +174,10 @@ namespace Updater
             {
                 DirectoryCopy(SourceFiles, App.LocalDir);
                 DirectoryInfo theFolder = new DirectoryInfo(App.LocalDir + @"TemporaryFiles");
-                theFolder.Delete(true);
+                if (theFolder.Exists)
+                {
+                    theFolder.Delete(true);
+                }
                 Process.Start(App.StartupFile);
                 this.Close();
             }
@@ -202,7 +215,7 @@ namespace Updater
             }
             catch (Exception e)
             {
-                System.Windows.MessageBox.Show(file + "复制文件出现异常" + e.Message);
+                throw new Exception(file + "复制文件出现异常" + e.Message, e);
             }
         }
     }

@@ -43,8 +43,10 @@ namespace Updater
             Data = table;
             try
             {
-                WebClient wc = new WebClient();
-                wc.DownloadFile(new Uri(App.ServerURL + UpdateFiles), App.LocalDir + UpdateFiles);
+                using (WebClient wc = new WebClient())
+                {
+                    wc.DownloadFile(new Uri(App.ServerURL + UpdateFiles), App.LocalDir + UpdateFiles);
+                }
                 XmlDocument xd = new XmlDocument();
                 xd.Load(App.LocalDir + UpdateFiles);
                 XmlNodeList filelist = xd.SelectNodes("files/file");
