@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Windows;
 using System.Text;
-using Convert = System.Convert;
 
 namespace Updater
 {
@@ -78,7 +77,7 @@ namespace Updater
                 return "";
             }
             var bytes = Convert.FromBase64String(value);
-            return System.Text.UTF8Encoding.UTF8.GetString(bytes);
+            return Encoding.UTF8.GetString(bytes);
         }
     }
 }
