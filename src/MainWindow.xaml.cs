@@ -92,7 +92,7 @@ namespace Updater
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
             Title = App.UpdaterTitle;
-            UpdaterCheckResult = Utils.Language.Get("Lang.UpdaterCheckResult", Data.Rows.Count.ToString() ?? "");
+            UpdaterCheckResult = Utils.Language.Get("Lang.UpdaterCheckResult", Data.Rows.Count.ToString());
             DataUpdate = Data;
         }
 
@@ -156,7 +156,7 @@ namespace Updater
 
                         if (i > 0)
                         {
-                            System.Windows.MessageBox.Show(ex.Message);
+                            MessageBox.Show(ex.Message);
                             IsFree = true;
                             return;
                         }
@@ -183,7 +183,7 @@ namespace Updater
             }
             catch (Exception ex)
             {
-                System.Windows.MessageBox.Show(ex.Message);
+                MessageBox.Show(ex.Message);
             }
         }
 
@@ -208,7 +208,7 @@ namespace Updater
                     }
                     else
                     {
-                        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(target));
+                        Directory.CreateDirectory(Path.GetDirectoryName(target));
                         File.Copy(source, target, true);
                     }
                 }
