@@ -22,7 +22,7 @@ namespace Updater
             DependencyProperty.Register("UpdaterCheckResult", typeof(string), typeof(MainWindow),
                 new PropertyMetadata(""));
 
-        public static readonly DependencyProperty TitleProperty =
+        public static readonly new DependencyProperty TitleProperty =
             DependencyProperty.Register("Title", typeof(string), typeof(MainWindow),
                 new PropertyMetadata(Utils.Language.TryGet("Lang.UpdaterApp")));
 
@@ -35,7 +35,7 @@ namespace Updater
             DependencyProperty.Register("IsFree", typeof(bool), typeof(MainWindow),
                 new PropertyMetadata(true));
 
-        public static readonly DependencyProperty HintMessage =
+        public static readonly DependencyProperty HintProperty =
             DependencyProperty.Register("Hint", typeof(string),
                 typeof(MainWindow),
                 new PropertyMetadata(Utils.Language.TryGet("Lang.DownloadMessage")));
