@@ -76,8 +76,6 @@ namespace Updater
             set => SetValue(DataProperty, value);
         }
 
-        public DataTable DataUpdate { get; set; }
-
         public bool IsFree
         {
             get => (bool)GetValue(IsFreeProperty);
@@ -93,7 +91,6 @@ namespace Updater
         {
             Title = App.UpdaterTitle;
             UpdaterCheckResult = Utils.Language.Get("Lang.UpdaterCheckResult", Data.Rows.Count.ToString());
-            DataUpdate = Data;
         }
 
         private async void StartUpdate(object sender, RoutedEventArgs e)
@@ -197,12 +194,12 @@ namespace Updater
             string file = "";
             try
             {
-                for (int i = 0; i < DataUpdate.Rows.Count; i++)
+                for (int i = 0; i < Data.Rows.Count; i++)
                 {
-                    file = DataUpdate.Rows[i]["path"].ToString();
-                    var source = sourceDirectory + DataUpdate.Rows[i]["path"].ToString();
-                    var target = targetDirectory + DataUpdate.Rows[i]["path"].ToString();
-                    if (DataUpdate.Rows[i]["mode"].Equals("-") && File.Exists(target))
+                    file = Data.Rows[i]["path"].ToString();
+                    var source = sourceDirectory + Data.Rows[i]["path"].ToString();
+                    var target = targetDirectory + Data.Rows[i]["path"].ToString();
+                    if (Data.Rows[i]["mode"].Equals("-") && File.Exists(target))
                     {
                         File.Delete(target);
                     }
