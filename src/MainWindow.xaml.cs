@@ -118,7 +118,7 @@ namespace Updater
                             row["progress"] = ev.ProgressPercentage;
                             Progress = ev.ProgressPercentage;
                         };
-                        string realPath = App.LocalDir + "TemporaryFiles\\" + path.Replace('/', '\\');
+                        string realPath = SourceFiles + path.Replace('/', '\\');
                         Directory.CreateDirectory(Path.GetDirectoryName(realPath));
                         await wc.DownloadFileTaskAsync(new Uri(App.ServerURL + path.Replace('\\', '/')), realPath);
                         break;
@@ -128,10 +128,10 @@ namespace Updater
                         try
                         {
                             string processName = path.Replace('/', '\\');
-                            int temp = processName.LastIndexOf("\\");
-                            if (temp != -1)
+                            int lastSeparator = processName.LastIndexOf("\\");
+                            if (lastSeparator != -1)
                             {
-                                processName = processName.Substring(temp + 1);
+                                processName = processName.Substring(lastSeparator + 1);
                             }
                             if (processName.ToLower().EndsWith(".exe"))
                             {
@@ -197,8 +197,8 @@ namespace Updater
                 for (int i = 0; i < Data.Rows.Count; i++)
                 {
                     file = Data.Rows[i]["path"].ToString();
-                    var source = sourceDirectory + Data.Rows[i]["path"].ToString();
-                    var target = targetDirectory + Data.Rows[i]["path"].ToString();
+                    var source = sourceDirectory + file;
+                    var target = targetDirectory + file;
                     if (Data.Rows[i]["mode"].Equals("-") && File.Exists(target))
                     {
                         File.Delete(target);
