@@ -50,16 +50,16 @@ namespace Updater
                 XmlDocument xd = new XmlDocument();
                 xd.Load(App.LocalDir + UpdateFiles);
                 XmlNodeList filelist = xd.SelectNodes("files/file");
-                XmlNodeList descreption = xd.SelectNodes("files/descreption");
-                if (descreption != null && descreption.Count > 0)
+                XmlNodeList description = xd.SelectNodes("files/descreption");
+                if (description != null && description.Count > 0)
                 {
-                    UpdateMessage = descreption[0].InnerText;
+                    UpdateMessage = description[0].InnerText;
                 }
                 foreach (XmlNode file in filelist)
                 {
                     string mode = file.Attributes["mode"].Value;
                     string path = file.Attributes["path"].Value;
-                    string _md5 = file.Attributes["md5"].Value;
+                    string md5 = file.Attributes["md5"].Value;
                     if (path.StartsWith("\\") || path.StartsWith("/"))
                     {
                         path = path.Substring(1);
@@ -74,18 +74,18 @@ namespace Updater
                         DataRow dr = Data.NewRow();
                         dr["mode"] = mode;
                         dr["path"] = path;
-                        dr["md5"] = _md5;
+                        dr["md5"] = md5;
                         dr["progress"] = 0;
                         Data.Rows.Add(dr);
                     }
                     else if (mode.Equals("+"))
                     {
-                        if (!dataFile.Exists || (dataFile.Exists && !_md5.ToUpper().Equals(MD5(dataFile.FullName))))
+                        if (!dataFile.Exists || (dataFile.Exists && !md5.ToUpper().Equals(MD5(dataFile.FullName))))
                         {
                             DataRow dr = Data.NewRow();
                             dr["mode"] = mode;
                             dr["path"] = path;
-                            dr["md5"] = _md5;
+                            dr["md5"] = md5;
                             dr["progress"] = 0;
                             Data.Rows.Add(dr);
                         }
