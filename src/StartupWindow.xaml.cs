@@ -80,7 +80,7 @@ namespace Updater
                     }
                     else if (mode.Equals("+"))
                     {
-                        if (!dataFile.Exists || (dataFile.Exists && !md5.ToUpper().Equals(MD5(dataFile.FullName))))
+                        if (!dataFile.Exists || !md5.ToUpper().Equals(MD5(dataFile.FullName)))
                         {
                             DataRow dr = Data.NewRow();
                             dr["mode"] = mode;
